@@ -103,6 +103,17 @@ public class UnifiedTests : HostTest {
     }
 
     [Fact]
+    public void UnifiedInstallFromTheSetupPackageStopsAtTheSettingsAclAndRollsBack() {
+        string package = typeof(UnifiedTests).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false).Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "SetupPackage").Value;
+        Exception error = Record.Exception(() => UnifiedInstall.Install(package, Path.Combine(package, "WindowsSetup.exe"), Root, Owner, true));
+        // Past the manifest, the payload copy and the controller extraction, Mono cannot set the settings file's ACL.
+        Assert.IsType<PlatformNotSupportedException>(error); Assert.Contains("AgentState.Save", error.StackTrace);
+        Assert.Empty(Directory.GetFileSystemEntries(Root));
+        Assert.Null(Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\PelnetecUnifiedHost")); Assert.Empty(Host.ServiceRecords(Root));
+        Assert.Null(UnifiedInstall.Existing());
+    }
+
+    [Fact]
     public void UnifiedUninstallRemovesServiceHostControllerAndEntry() {
         Host.Install(Host.Root, Root); Registry.LocalMachine.DeleteSubKeyTree(Host.RegistryKey);
         using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(UnifiedInstall.RegistryKey)) entry.SetValue("InstallLocation", Root);
