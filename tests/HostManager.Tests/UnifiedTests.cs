@@ -2,9 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using GalroNia;
 using Microsoft.Win32;
@@ -92,6 +98,26 @@ public class UnifiedTests : HostTest {
         foreach (string version in new[] { "130.9.9.9", "", null, "new", "131" }) Assert.False(Prerequisites.WebViewReady(version));
         Assert.True(Prerequisites.NeedsRestart(3010)); Assert.True(Prerequisites.NeedsRestart(1641));
         Assert.False(Prerequisites.NeedsRestart(0)); Assert.False(Prerequisites.NeedsRestart(1603));
+    }
+
+    [Fact]
+    public void RuntimeDownloadReplacesAnInstallerLeftByAnEarlierRun() {
+        string path = Path.Combine(Directory.CreateDirectory(Root).FullName, "dotnet48.exe"); File.WriteAllText(path, "left by an earlier run");
+        byte[] body = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+        // A one-request HTTPS server on this machine, with the self-signed certificate beside the tests.
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+        Task server = Task.Run(() => {
+            using (TcpClient client = listener.AcceptTcpClient()) using (SslStream stream = new SslStream(client.GetStream())) {
+                stream.AuthenticateAsServer(new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), ""), false, SslProtocols.Tls12, false);
+                StreamReader reader = new StreamReader(stream); while (reader.ReadLine().Length > 0) { }
+                byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                stream.Write(head, 0, head.Length); stream.Write(body, 0, body.Length);
+            }
+        });
+        ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+        try { RuntimeDownload.Fetch("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/dotnet48.exe", path, (text, percent, canCancel) => { }, CancellationToken.None); server.Wait(); }
+        finally { ServicePointManager.ServerCertificateValidationCallback = null; listener.Stop(); }
+        Assert.Equal(body, File.ReadAllBytes(path)); Assert.False(File.Exists(path + ".partial"));
     }
 
     [Fact]

@@ -189,8 +189,9 @@ namespace Pelnetec.Unified {
         static void CheckUrl(Uri url) { if (url.Scheme != "https" || url.UserInfo.Length != 0) throw new InvalidOperationException("运行库下载地址无效，请重试或使用离线安装包。"); }
         /// <summary>
         /// Downloads into a ".partial" file beside the target and renames it only after the full
-        /// body has arrived, so the target path never holds a truncated installer. Up to four
-        /// attempts are made; each one resumes from the bytes already on disk.
+        /// body has arrived, so the target path never holds a truncated installer; an installer left
+        /// there by an earlier run is replaced. Up to four attempts are made; each one resumes from the
+        /// bytes already on disk.
         /// </summary>
         public static void Fetch(string url, string path, Action<string, int, bool> report, CancellationToken cancel) {
             GalroNia.Host.NoLinks(path);
@@ -278,7 +279,7 @@ namespace Pelnetec.Unified {
                         }
                     }
                 }
-                cancel.ThrowIfCancellationRequested(); File.Move(partial, path);
+                cancel.ThrowIfCancellationRequested(); File.Delete(path); File.Move(partial, path);
             } finally { if (File.Exists(partial)) File.Delete(partial); }
         }
         /// <summary>
