@@ -93,11 +93,11 @@ namespace TelroBex {
                     bytes = new byte[length];
                     ReadExactly(input, bytes);
                     using (SHA256 sha = SHA256.Create()) {
-                        byte[] payload = sha.ComputeHash(bytes);
+                        byte[] digest = sha.ComputeHash(bytes);
                         int difference = 0;
                         // Every byte is compared, so the loop takes the same time whatever the
                         // position of the first mismatch.
-                        for (int i = 0; i < 32; i++) difference |= payload[i] ^ footer[4 + i];
+                        for (int i = 0; i < 32; i++) difference |= digest[i] ^ footer[4 + i];
                         if (difference != 0) throw Invalid();
                     }
                     // Parsed only to validate; the result is discarded.

@@ -7,20 +7,20 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 namespace Pelnetec.Unified{public sealed class EnrollmentService:ServiceBase{private CancellationTokenSource stop;private Task loop;private NamedPipeServerStream current;
- public EnrollmentService(){ServiceName="PelnetecUnifiedHost";CanStop=true;AutoLog=false;}
+ public EnrollmentService(){ServiceName=LocalProtocol.Service;CanStop=true;AutoLog=false;}
  protected override void OnStart(string[] args){stop=new CancellationTokenSource();loop=Task.Run(()=>Serve(stop.Token));}
- async Task Serve(CancellationToken token){while(!token.IsCancellationRequested){try{var owner=new {owner=LocalProtocol.Text(AgentState.Load(AgentState.Root),"owner_sid")};
+ async Task Serve(CancellationToken token){while(!token.IsCancellationRequested){try{string owner=LocalProtocol.Text(AgentState.Load(AgentState.Root),"owner_sid");
   // The pipe ACL drops inherited rules, denies network logons, lets LocalSystem in fully and gives
   // only the recorded owner read/write; it is rebuilt each pass so a changed owner takes effect on
   // the next connection.
-  var security=new PipeSecurity();security.SetAccessRuleProtection(true,false);security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-2"),PipeAccessRights.FullControl,AccessControlType.Deny));security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-18"),PipeAccessRights.FullControl,AccessControlType.Allow));security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(owner.owner),PipeAccessRights.ReadWrite,AccessControlType.Allow));
-  using(var pipe=new NamedPipeServerStream("PelnetecUnifiedHost.v1",PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,16*1024,16*1024,security)){
+  var security=new PipeSecurity();security.SetAccessRuleProtection(true,false);security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-2"),PipeAccessRights.FullControl,AccessControlType.Deny));security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-18"),PipeAccessRights.FullControl,AccessControlType.Allow));security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(owner),PipeAccessRights.ReadWrite,AccessControlType.Allow));
+  using(var pipe=new NamedPipeServerStream(LocalProtocol.Pipe,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,16*1024,16*1024,security)){
   current=pipe;
   await pipe.WaitForConnectionAsync(token);
   bool allowed=false;
   // The ACL alone is not trusted: the caller's token is checked by impersonation, and any other
   // user is dropped without a reply.
-  pipe.RunAsClient(()=>{using(var identity=WindowsIdentity.GetCurrent(true))allowed=identity!=null&&identity.User.Value==owner.owner;});
+  pipe.RunAsClient(()=>{using(var identity=WindowsIdentity.GetCurrent(true))allowed=identity!=null&&identity.User.Value==owner;});
   if(!allowed)continue;
   Func<Dictionary<string,object>> read=()=>LocalProtocol.Read(pipe);
   Task<Dictionary<string,object>> first=Task.Run(read);

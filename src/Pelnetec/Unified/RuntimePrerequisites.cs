@@ -29,7 +29,7 @@ namespace Pelnetec.Unified {
             }
         }
         public static string WebViewVersion() {
-            var missing = "";
+            var outdated = "";
             // Both registry views are checked. The first version that meets the minimum wins;
             // otherwise the last non-empty version found is returned, or an empty string.
             foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 }) {
@@ -37,10 +37,10 @@ namespace Pelnetec.Unified {
                 using (var key = local.OpenSubKey(WebViewKey)) {
                     var version = key == null ? "" : Convert.ToString(key.GetValue("pv"));
                     if (WebViewReady(version)) return version;
-                    if (version.Length > 0) missing = version;
+                    if (version.Length > 0) outdated = version;
                 }
             }
-            return missing;
+            return outdated;
         }
         public static bool WebViewReady(string text) {
             Version value;
@@ -100,7 +100,7 @@ namespace Pelnetec.Unified {
         /// </summary>
         public static bool Ensure(string source, Action<string, int, bool> report, CancellationToken cancel) {
             if (FrameworkRelease() < MinimumFramework) {
-                var path = Acquire(source, "dotnet48.exe", RuntimeDownload.FrameworkUrl, "0a3a390c47e639d0f7fc65b21195fee6b7f65b066f80f70c60fab191d14b7e40", report, cancel);
+                var path = Acquire(source, "dotnet48.exe", RuntimeDownload.FrameworkUrl, UnifiedInfo.FrameworkSha256, report, cancel);
                 report("正在安装 .NET Framework 4.8，请等待 Windows 完成操作…", -1, false);
                 // Cancellation is checked one last time here; once Run starts, the installer can
                 // no longer be cancelled.
@@ -200,7 +200,7 @@ namespace Pelnetec.Unified {
             try {
                 using (var file = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                     var watch = Stopwatch.StartNew(); bool success = false;
-                    for (int offer = 0; offer < 4 && !success; offer++) {
+                    for (int attempt = 0; attempt < 4 && !success; attempt++) {
                         cancel.ThrowIfCancellationRequested();
                         var current = new Uri(url);
                         try {
@@ -271,7 +271,7 @@ namespace Pelnetec.Unified {
                             // WebException and IOException lead to another attempt.
                             if (caught is InvalidDataException) throw new InvalidOperationException("微软运行库下载内容不完整或响应异常，请重试或使用离线安装包。");
                             if (!(caught is WebException || caught is IOException)) throw;
-                            if (offer == 3) throw new InvalidOperationException("无法完成微软运行库下载，请检查网络、代理或企业下载限制后重试，也可使用离线安装包。");
+                            if (attempt == 3) throw new InvalidOperationException("无法完成微软运行库下载，请检查网络、代理或企业下载限制后重试，也可使用离线安装包。");
                             report("连接中断，正在重新连接…", -1, true);
                             // Waits one second between attempts, and the wait ends early when
                             // cancelled.

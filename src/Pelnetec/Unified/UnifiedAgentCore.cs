@@ -37,10 +37,10 @@ namespace Pelnetec.Unified
         }
         static void Exact(Stream stream, byte[] bytes)
         {
-            int sent = 0;
+            int received = 0;
             // Stream.Read may return fewer bytes than asked; looping fills the whole buffer, and a
             // return of 0 means the peer closed mid-frame.
-            while (sent < bytes.Length) { int read = stream.Read(bytes, sent, bytes.Length - sent); if (read < 1) throw new EndOfStreamException(); sent += read; }
+            while (received < bytes.Length) { int read = stream.Read(bytes, received, bytes.Length - received); if (read < 1) throw new EndOfStreamException(); received += read; }
         }
         public static Dictionary<string, object> Read(Stream stream)
         {

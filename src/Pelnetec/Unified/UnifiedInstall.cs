@@ -30,8 +30,8 @@ namespace Pelnetec.Unified {
       kinds[path]=key==null?null:key.GetValueNames().ToDictionary(n=>n,n=>key.GetValueKind(n));
      }
     }
-    foreach(string root in new[]{Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)})foreach(string name in new[]{"星桥联通.lnk","星桥浏览器.lnk"}) {
-     string p=Path.Combine(root,name);
+    foreach(string folder in new[]{Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)})foreach(string name in new[]{"星桥联通.lnk","星桥浏览器.lnk"}) {
+     string p=Path.Combine(folder,name);
      LocalProtocol.NoLinks(p);
      if(Directory.Exists(p))throw new IOException("快捷方式被目录占用");
      links[p]=File.Exists(p)?File.ReadAllBytes(p):null;
@@ -91,7 +91,7 @@ namespace Pelnetec.Unified {
    }
    return GalroNia.Host.ExistingDirectory();
   }
-  static void Manifest(string source) {
+  static void CheckManifest(string source) {
    Dictionary<string,object> manifest=GalroNia.Host.Read(Path.Combine(source,"unified-files.json"));
    // A source manifest with fewer than 9 or more than 40 entries is rejected before any hashes are
    // computed.
@@ -183,7 +183,7 @@ namespace Pelnetec.Unified {
   }
   static void Register(string root) {
    using(RegistryKey k=Registry.LocalMachine.CreateSubKey(RegistryKey)) {
-    k.SetValue("DisplayName","星桥联通 Windows");k.SetValue("Publisher","星桥联通");k.SetValue("DisplayVersion","0.1.39-topbar1");k.SetValue("InstallLocation",root);k.SetValue("DisplayIcon",Path.Combine(root,"Controller","PelnetecController.exe"));k.SetValue("UninstallString",GalroNia.Host.Quote(Path.Combine(root,"WindowsSetup.exe"))+" --uninstall");k.SetValue("NoModify",1);k.SetValue("NoRepair",1);
+    k.SetValue("DisplayName","星桥联通 Windows");k.SetValue("Publisher","星桥联通");k.SetValue("DisplayVersion",UnifiedInfo.Version);k.SetValue("InstallLocation",root);k.SetValue("DisplayIcon",Path.Combine(root,"Controller","PelnetecController.exe"));k.SetValue("UninstallString",GalroNia.Host.Quote(Path.Combine(root,"WindowsSetup.exe"))+" --uninstall");k.SetValue("NoModify",1);k.SetValue("NoRepair",1);
    }
    // Only one uninstall entry is kept. The host entry is dropped once the unified one is written.
    Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\GalroNia",false);
@@ -194,15 +194,15 @@ namespace Pelnetec.Unified {
   public static void Install(string source,string setup,string root,string owner,bool enabled) {
    if(!GalroNia.Host.Admin)throw new InvalidOperationException("安装服务需要管理员权限");
    GalroNia.Host.Platform();
-   root=GalroNia.Host.DirectoryPath(root);GalroNia.Host.SafeParents(root);Manifest(source);
+   root=GalroNia.Host.DirectoryPath(root);GalroNia.Host.SafeParents(root);CheckManifest(source);
    // Only SIDs under S-1-5-21- are accepted as owner, which rules out well-known built-in
    // accounts.
    SecurityIdentifier sid=new SecurityIdentifier(owner);if(!sid.Value.StartsWith("S-1-5-21-"))throw new InvalidDataException();
-   bool mu=false;using(Mutex one=new Mutex(false,"Global\\PelnetecUnifiedSetup")) {
+   bool ownedSetup=false;using(Mutex one=new Mutex(false,"Global\\PelnetecUnifiedSetup")) {
    try {
     // An abandoned mutex is still owned after the wait, so setup continues.
-    try{mu=one.WaitOne(0);}catch(AbandonedMutexException){mu=true;}
-    if(!mu)throw new InvalidOperationException("另一安装正在进行");
+    try{ownedSetup=one.WaitOne(0);}catch(AbandonedMutexException){ownedSetup=true;}
+    if(!ownedSetup)throw new InvalidOperationException("另一安装正在进行");
     string existing=Existing();if(existing!=null&&!string.Equals(existing,root,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("升级请使用原安装目录");
     // A first install never writes into a folder that already has content.
     if(existing==null&&Directory.Exists(root)&&Directory.EnumerateFileSystemEntries(root).Any())throw new InvalidOperationException("首次安装请选择空目录，现有文件不会被覆盖");
@@ -215,7 +215,7 @@ namespace Pelnetec.Unified {
     // repeated runs.
     string backup=root+"-unified-backup-"+DateTime.Now.ToString("yyyyMMddHHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,8);
     HashSet<string> saved=new HashSet<string>(StringComparer.OrdinalIgnoreCase);Directory.CreateDirectory(backup);GalroNia.Host.ProtectDirectory(backup,false,true);Dictionary<string,FileSecurity> acl=new Dictionary<string,FileSecurity>();
-    var links=new RegistrationSnapshot();
+    var registration=new RegistrationSnapshot();
     bool oldController=false,prepared=false,newController=false,stoppedUpdate=false;
     Mutex control=new Mutex(false,"Global\\GalroNiaMaintenance");
     bool ownedControl=false;
@@ -274,7 +274,7 @@ namespace Pelnetec.Unified {
        if(saved.Contains(name)) {File.Copy(Path.Combine(backup,name),p,true);File.SetAccessControl(p,acl[name]);}
        else if(prepared&&File.Exists(p))File.Delete(p);
       }
-      links.Restore();
+      registration.Restore();
       // Each recorded service gets its earlier start mode back; any mode other than Auto or
       // Disabled becomes demand.
       if(prepared) {GalroNia.Host.Abort(root);foreach(var item in records)Sc("config",Convert.ToString(item["name"]),"start=",Convert.ToString(item["startmode"])=="Auto"?"auto":Convert.ToString(item["startmode"])=="Disabled"?"disabled":"demand");}
@@ -283,7 +283,7 @@ namespace Pelnetec.Unified {
      throw;
     }
     } finally {if(ownedControl)control.ReleaseMutex();control.Dispose();}
-   } finally {if(mu)one.ReleaseMutex();}}
+   } finally {if(ownedSetup)one.ReleaseMutex();}}
   }
   public static void Uninstall(string root) {
    if(!GalroNia.Host.Admin)throw new InvalidOperationException("卸载需要管理员权限");root=GalroNia.Host.DirectoryPath(root);
@@ -312,13 +312,13 @@ namespace Pelnetec.Unified {
     } else {foreach(string file in Directory.GetFiles(controller))File.Delete(file);Directory.Delete(controller);}
    }
    foreach(string name in ExtraFiles) {string p=Path.Combine(root,name);LocalProtocol.NoLinks(p);if(File.Exists(p))File.Delete(p);}
-   var links=new List<string>{Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)};
+   var folders=new List<string>{Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)};
    // The owner's shell folders can be read only while that user's hive is loaded under HKEY_USERS.
    // When it is not loaded, only the common folders are searched.
    using(RegistryKey u=Registry.Users.OpenSubKey(owner+"\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders")) {
-    if(u!=null)foreach(string name in new[]{"Programs","Desktop"}) {string p=Convert.ToString(u.GetValue(name));if(!string.IsNullOrWhiteSpace(p)&&Path.IsPathRooted(p)) {LocalProtocol.NoLinks(p);links.Add(p);}}
+    if(u!=null)foreach(string name in new[]{"Programs","Desktop"}) {string p=Convert.ToString(u.GetValue(name));if(!string.IsNullOrWhiteSpace(p)&&Path.IsPathRooted(p)) {LocalProtocol.NoLinks(p);folders.Add(p);}}
    }
-   foreach(string folder in links.Distinct(StringComparer.OrdinalIgnoreCase))foreach(string name in new[]{"星桥联通.lnk","星桥浏览器.lnk","星桥联通桌面控制端.lnk","星桥轻量浏览器.lnk"}) {
+   foreach(string folder in folders.Distinct(StringComparer.OrdinalIgnoreCase))foreach(string name in new[]{"星桥联通.lnk","星桥浏览器.lnk","星桥联通桌面控制端.lnk","星桥轻量浏览器.lnk"}) {
     string p=Path.Combine(folder,name);if(File.Exists(p)) {
      Type t=Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(t);dynamic link=shell.CreateShortcut(p);string target=Convert.ToString(link.TargetPath);
      // The trailing separator stops a sibling folder whose name begins with "Controller" from
